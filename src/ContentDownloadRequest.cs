@@ -1,0 +1,18 @@
+using EVVONEX.Unity;
+using UnityEngine;
+
+/// <summary>
+/// The download outcomes are separate states from the final Succeeded and Failed.
+/// </summary>
+public enum 
+ContentDownloadRequestStatus
+{
+	Created,
+	Started,
+	Retry,
+	DownloadFailed,
+	DownloadSucceeded,
+	Succeeded,
+	Failed,
+	Canceled
+};

@@ -1,0 +1,16 @@
+using UnityEngine;
+
+public interface IDataBindingComponent
+{
+
+	/// <summary>
+	/// Bind the component
+	/// </summary>
+	void Bind();
+
+	/// <summary>
+	/// Unbind the component
+	/// </summary>
+	void Unbind();
+
+}
