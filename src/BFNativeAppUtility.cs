@@ -1,7 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
 using UnityEngine;
-using BF;
 
 public class  BFNativeAppUtility {
 	#region IDs for sending callbacks from platform-specific native code

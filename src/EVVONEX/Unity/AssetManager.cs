@@ -3,6 +3,7 @@ using System.IO;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using Debug = UnityEngine.Debug;
 
 namespace EVVONEX.Unity
 {
@@ -558,7 +559,7 @@ namespace EVVONEX.Unity
         {
             return assetName.Contains("://") ? assetName.Split(new string[] { "://" }, StringSplitOptions.None)[1] : assetName;
         }
-        public static string GetCachePath(AssetManifest.DownloadEntry entry, bool unpacked)
+        public static string GetCachePath(AssetManifest.DownloadEntry entry, bool unpacked = false)
         {
             return GetCachePath(GetCacheKey(entry, unpacked));
         }

@@ -14,7 +14,9 @@ namespace EVVONEX.Unity
 		Active,
 		Canceled,
 		Succeeded,
-		Failed
+		Failed,
+		Loading = Active,
+		CheckingCache = Pending
 	}
 
 	public interface IAssetRequest
