@@ -16,3 +16,14 @@ ContentDownloadRequestStatus
 	Failed,
 	Canceled
 };
+
+public class ContentDownloadRequest
+{
+    public string url;
+    public string path;
+    public long expectedSize;
+    public ContentDownloadRequestStatus status;
+    public string error;
+    public int tryCount;
+    internal WWW www;
+}
