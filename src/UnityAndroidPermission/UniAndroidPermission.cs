@@ -72,6 +72,8 @@ namespace UnityAndroidPermission
 				Debug.LogWarning("UniAndroidPermission: requesting permission while not permitted. aborting...");
 				return;
 			}
+			// Drop the id an earlier request left unused, so an omitted callback goes as a null id.
+			PermissionRequestComplete();
 
 			if (onGranted != null)
 			{
