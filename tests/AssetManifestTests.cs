@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -70,5 +71,48 @@ public class AssetManifestTests
         Assert.Equal(new[] { "fonts", "ui" }, core.bundles.Select(b => b.name));
         Assert.Equal(new[] { "ui" }, copy.GetDownloadGroupByName("start").bundles.Select(b => b.name));
         Assert.Equal(new[] { "core" }, copy.GetDownloadGroupByName("start").packages.Select(p => p.name));
+    }
+
+    [Fact]
+    public void EditedListsAreFoundByFallbackThenByIndex()
+    {
+        var manifest = Load(Json);
+        var maps = new AssetManifest.BundleEntry { name = "maps", hash = "h-new", assets = { "map1" } };
+        var extra = new AssetManifest.PackageEntry { name = "extra", hash = "h-new", bundles = { maps } };
+        var solo = new AssetManifest.PackageEntry { name = "solo", hash = "h-solo" };
+        manifest.bundles.Add(maps);
+        manifest.packages.Add(extra);
+        manifest.packages.Add(solo);
+        Assert.Same(maps, manifest.GetDownloadEntryByHash("h-new"));
+        Assert.Same(solo, manifest.GetDownloadEntryByHash("h-solo"));
+        Assert.Null(manifest.GetBundleByName("maps"));
+
+        manifest.bundles.Remove(manifest.GetBundleByName("ui"));
+        manifest.CalculateIndices();
+        Assert.Same(extra, manifest.GetDownloadEntryByHash("h-new"));
+        Assert.Same(maps, manifest.GetBundleByName("maps"));
+        Assert.Same(maps, manifest.GetBundleContainingAsset("map1"));
+        Assert.Null(manifest.GetBundleByName("ui"));
+        Assert.Null(manifest.GetBundleContainingAsset("panel"));
+    }
+
+    [Fact]
+    public void DownloadsSkipBundlesOfChosenPackagesAndSizesCountBundles()
+    {
+        var manifest = Load(Json);
+        var extra = new AssetManifest.BundleEntry { name = "extra", size = 7 };
+        manifest.bundles.Add(extra);
+        AssetManifest.BundleEntry ui = manifest.GetBundleByName("ui"), fonts = manifest.GetBundleByName("fonts");
+        var core = manifest.GetPackageByName("core");
+        var all = manifest.GetDownloadGroupByName("All");
+        Assert.Equal(new AssetManifest.DownloadEntry[] { core, extra }, all.FindDownloadEntries());
+        Assert.Equal(new AssetManifest.DownloadEntry[] { ui, fonts, extra }, all.FindDownloadEntries(e => e != core));
+        Assert.Equal(new[] { core }, manifest.GetDownloadGroupByName("start").FindDownloadEntries());
+        Assert.Equal(ui.size + fonts.size + extra.size, manifest.CalculateTotalSize());
+        Assert.Equal(ui.size, manifest.CalculateTotalSize(e => e.packed));
+
+        var empty = AssetManifest.Create(Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".json"));
+        Assert.Empty(empty.bundles);
+        Assert.Equal(new[] { "All" }, empty.groups.Keys);
     }
 }

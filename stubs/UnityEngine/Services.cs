@@ -49,7 +49,7 @@ namespace UnityEngine
 
     public static class Application
     {
-        private static readonly string _root = Path.GetDirectoryName(typeof(Application).Assembly.Location);
+        private static readonly string _root = Path.GetDirectoryName(new Uri(typeof(Application).Assembly.CodeBase).LocalPath);
 
         public static string dataPath => _root + "/Data";
         public static string streamingAssetsPath => dataPath + "/StreamingAssets";
@@ -159,7 +159,9 @@ namespace UnityEngine
                 }
                 else if (url.StartsWith("http://", StringComparison.OrdinalIgnoreCase) || url.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
                 {
-                    using (var response = WebRequest.Create(url).GetResponse())
+                    var request = (HttpWebRequest)WebRequest.Create(url);
+                    request.KeepAlive = false;
+                    using (var response = request.GetResponse())
                     using (var s = response.GetResponseStream())
                     using (var m = new MemoryStream())
                     {
