@@ -111,7 +111,6 @@ public class AssetManagerTests : AssetSystemTest
                 Interlocked.Increment(ref hits);
                 var bytes = File.ReadAllBytes(Dir + c.Request.Url.AbsolutePath);
                 c.Response.ContentLength64 = bytes.Length;
-                c.Response.KeepAlive = false;
                 c.Response.OutputStream.Write(bytes, 0, bytes.Length);
                 c.Response.Close();
             }
