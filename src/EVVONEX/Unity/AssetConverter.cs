@@ -84,10 +84,15 @@ namespace EVVONEX.Unity
             Type sourceType = typeof(TSource);
             Type resultType = typeof(TResult);
 
-            // Lookup is by exact static types: an unregistered pair throws KeyNotFoundException
-            // instead of returning null, and a registration for a base type is not found for a
-            // derived one.
-            return _conversions[sourceType][resultType](source) as TResult;
+            // Lookup is by exact static types: an unregistered pair gives null, and a registration
+            // for a base type is not found for a derived one.
+            Dictionary<Type, Func<object, object>> conversions;
+            Func<object, object> conversion;
+            if (!_conversions.TryGetValue(sourceType, out conversions) || !conversions.TryGetValue(resultType, out conversion))
+            {
+                return null;
+            }
+            return conversion(source) as TResult;
         }
     }
 }

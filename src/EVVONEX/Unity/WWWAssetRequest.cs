@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using UnityEngine;
 
 namespace EVVONEX.Unity
@@ -43,11 +42,14 @@ namespace EVVONEX.Unity
                             AssetManager.CacheDownloadedAsset(this, bytes);
                         }
                         asset = AssetConverter.Convert<WWW, T>(_www);
-                        status = AssetRequestStatus.Succeeded;
-                    }
-                    catch (KeyNotFoundException)
-                    {
-                        Fail(string.Format("No conversion from WWW to {0} for {1}", typeof(T).Name, _url));
+                        if (asset == null)
+                        {
+                            Fail(string.Format("No conversion from WWW to {0} for {1}", typeof(T).Name, _url));
+                        }
+                        else
+                        {
+                            status = AssetRequestStatus.Succeeded;
+                        }
                     }
                     catch (Exception ex)
                     {
