@@ -137,6 +137,14 @@ public class AssetManagerTests : AssetSystemTest
         Assert.Equal(AssetRequestStatus.Succeeded, again.status);
         Assert.False(again.isRemoteRequest);
         Assert.Equal(texts[0], got.Last());
+
+        // Cleanup while remote requests are active gives their slots back.
+        for (int i = 1; i < n; i++) Ask(root + "gone" + i, got);
+        Frames(1);
+        AssetManager.Cleanup();
+        var after = Ask(root + "gone", got);
+        Frames();
+        Assert.Equal(AssetRequestStatus.Failed, after.status);
     }
 
     [Fact]
@@ -151,7 +159,7 @@ public class AssetManagerTests : AssetSystemTest
         var unregistered = AssetManager.RequestAsset<char[]>(Url("chars"));
         Frames();
         Assert.Equal(AssetRequestStatus.Failed, unregistered.status);
-        Assert.Throws<KeyNotFoundException>(() => AssetConverter.Convert<WWW, char[]>(new WWW(Url("chars"))));
+        Assert.Null(AssetConverter.Convert<WWW, char[]>(new WWW(Url("chars"))));
         AssetConverter.RegisterConversion<WWW, char[]>(w => w.text.ToCharArray());
         Assert.Equal("chars".ToCharArray(), Fetch<char[]>(Url("chars")));
     }

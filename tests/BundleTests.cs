@@ -111,6 +111,25 @@ public class BundleTests : IDisposable
     }
 
     [Fact]
+    public void EveryBundleCallerIsToldAndCleanupFreesTheLoadingSize()
+    {
+        Add("shared", "s");
+        var told = new List<string>();
+        AssetManager.LoadAssetBundle("shared", r => told.Add("first " + r.status));
+        AssetManager.LoadAssetBundle("shared", r => told.Add("second " + r.status));
+        Load("shared");
+        AssetManager.LoadAssetBundle("shared", r => told.Add("later " + r.status));
+        RunUntil(() => told.Count == 3);
+        Assert.Equal(new[] { "first Succeeded", "second Succeeded", "later Succeeded" }, told);
+
+        Add("midway", "m");
+        AssetManager.LoadAssetBundle("midway");
+        Engine.RunFrame();
+        AssetManager.Cleanup();
+        Assert.Equal(0, AssetManager.BundleLoadingSize);
+    }
+
+    [Fact]
     public void CachedBundlesLoadWithoutDownloading()
     {
         Add("unpacked", "u");

@@ -763,6 +763,7 @@ public class AssetBundleFileRequest : AssetRequest<AssetBundle> {
 		} else if (_fileLoadRequest != null) {
 			UpdateLoadingFromFile();
 		}
+		base.Update();
 	}
 	
 	public override void Cleanup() {

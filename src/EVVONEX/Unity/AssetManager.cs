@@ -267,6 +267,8 @@ namespace EVVONEX.Unity
             }
             _multiAssetRequests.Clear();
             _activeRequests.Clear();
+            _numWWWRequests = 0;
+            BundleLoadingSize = 0;
             _pendingRequests.Clear();
             _baseRequests.Clear();
             _requestInstances.Clear();
@@ -391,8 +393,15 @@ namespace EVVONEX.Unity
         {
             string assetKey = typeof(AssetBundle).IsAssignableFrom(typeof(T))
                             ? "_package:" + assetName
-                            : "_asset:" + assetName;
+                            : "_asset:" + typeof(T).FullName + ":" + assetName;
             var request = FindBaseAssetRequest<T>(assetKey);
+            if (request != null && callback != null)
+            {
+                // The existing request keeps its own callback, so this caller is told through an instance.
+                var instance = new AssetRequestInstance<T>(request, callback);
+                instance.Start();
+                _requestInstances.Add(instance);
+            }
             if (request == null)
             {
                 AssetManifest.BundleEntry manifestEntry = null;
