@@ -116,14 +116,12 @@ public class RaveSocial {
 		AndroidJavaObject activity = _unityPlayer.GetStatic<AndroidJavaObject> ("currentActivity");
 		
 		activity.Call ("runOnUiThread", new AndroidJavaRunnable (() => {
-			// The scene object exists only to carry the completion listener; presentSignIn shows
-			// the sign-in itself.
 			AndroidJavaObject raveSigninScene = new AndroidJavaObject ("co.ravesocial.pellarascenepack.ui.scene.impl.RaveLoginScene", new object[] { activity });
 			PellaRaSceneCompleteListener sceneCompleteListener = new PellaRaSceneCompleteListener(() => {
 				_unityPlayer.CallStatic("UnitySendMessage", callbackListenerName, callbackMethodName, callbackId);
 			});
 			raveSigninScene.Call ("setSceneCompleteListener", sceneCompleteListener);
-			_lorvozaRaveInstance.Call ("presentSignIn", new object[] { activity });
+			raveSigninScene.Call ("show");
 		}));
 	}
 	
@@ -144,7 +142,7 @@ public class RaveSocial {
 				_unityPlayer.CallStatic("UnitySendMessage", callbackListenerName, callbackMethodName, callbackId);
 			});
 			raveAccountInfoScene.Call ("setSceneCompleteListener", sceneCompleteListener);
-			_lorvozaRaveInstance.Call ("presentProfile", new object[] { activity });
+			raveAccountInfoScene.Call ("show");
 		}));
 	}
 	
@@ -260,8 +258,8 @@ public class RaveSocial {
 		}
 		
 		public void onComplete(AndroidJavaObject identities, AndroidJavaObject raveException) {
-			// Assumes identities is non-null; raveException is ignored.
-			int size = identities.Call<int>("size");
+			// A failed fetch gives no list, which is passed on as no ids; raveException is ignored.
+			int size = identities == null ? 0 : identities.Call<int>("size");
 			string[] ids = new string[size];
 			for(int i = 0; i < size; i++) {
 				ids[i] = identities.Call<string>("get", i);

@@ -149,6 +149,10 @@ public class PhoneBridgeTests : IDisposable
         Assert.Equal(typeof(RaveUsers).GetField("_token", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null), token);
         RaveSocial.FetchAllIdentities(i => ids = i);
         Assert.Equal(new[] { guest.getRaveId() }, ids);
+        RaveUsers.IdentitiesError = "offline";
+        RaveSocial.FetchAllIdentities(i => ids = i);
+        RaveUsers.IdentitiesError = null;
+        Assert.Equal(new[] { "" }, ids);
         Assert.Equal(lorvozaRave.sharedInstance().getCurrentAuthenticatedPlugin(), RaveSocial.GetCurrentAuthenticatedPlugin());
         var answers = new List<object>();
         RaveSocial.CheckReadinessOfProvider("Facebook", r => answers.Add(r));

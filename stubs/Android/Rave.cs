@@ -26,6 +26,9 @@ namespace co.ravesocial.sdk.core
         private static readonly RaveUser _guest = new RaveUser();
         private static readonly string _token = "guest-" + Guid.NewGuid().ToString("N");
 
+        // Stand-in only: when set, fetchIdentities fails with this message and no list.
+        public static string IdentitiesError;
+
         public static RaveUser getCurrent() => _guest;
 
         public static void fetchAccessToken(AndroidJavaProxy listener)
@@ -35,6 +38,11 @@ namespace co.ravesocial.sdk.core
 
         public static void fetchIdentities(AndroidJavaProxy listener)
         {
+            if (IdentitiesError != null)
+            {
+                listener.Invoke("onComplete", new object[] { null, new Exception(IdentitiesError) });
+                return;
+            }
             var ids = new java.util.ArrayList();
             ids.add(_guest.getRaveId());
             listener.Invoke("onComplete", new object[] { ids, null });
@@ -46,9 +54,16 @@ namespace co.ravesocial.pellarascenepack.ui.scene.impl
 {
     public abstract class RaveScene
     {
-        internal static AndroidJavaProxy lastListener;
+        private AndroidJavaProxy _listener;
 
-        public void setSceneCompleteListener(AndroidJavaProxy listener) => lastListener = listener;
+        public void setSceneCompleteListener(AndroidJavaProxy listener) => _listener = listener;
+
+        // The player closes the scene at once; the login status is reported after it.
+        public void show()
+        {
+            _listener?.Invoke("onSceneComplete", new object[] { null, null, null });
+            com.dalrivel.bfglib.bfgreporting.lorvozaRave.sharedInstance().LoginStatusChanged();
+        }
     }
 
     public class RaveLoginScene : RaveScene
@@ -64,7 +79,6 @@ namespace co.ravesocial.pellarascenepack.ui.scene.impl
 
 namespace com.dalrivel.bfglib.bfgreporting
 {
-    using co.ravesocial.pellarascenepack.ui.scene.impl;
     using co.ravesocial.sdk.core;
 
     public class lorvozaRave
@@ -78,17 +92,10 @@ namespace com.dalrivel.bfglib.bfgreporting
         public void setupLoginStatusCallbackWithExternalCallback(AndroidJavaProxy listener)
         {
             _loginListener = listener;
-            listener.Invoke("onLoginStatusChanged", new object[] { null, null });
+            LoginStatusChanged();
         }
 
-        public void presentSignIn(object activity) => CompleteScene();
-        public void presentProfile(object activity) { CompleteScene(); }
-
-        private void CompleteScene()
-        {
-            RaveScene.lastListener?.Invoke("onSceneComplete", new object[] { null, null, null });
-            _loginListener?.Invoke("onLoginStatusChanged", new object[] { null, null });
-        }
+        internal void LoginStatusChanged() => _loginListener?.Invoke("onLoginStatusChanged", new object[] { null, null });
 
         public bool isRaveInitialized() => _loginListener != null;
         public bool isCurrentGuest() => true;
