@@ -109,6 +109,10 @@ public class BFLight : MonoBehaviour
 
     void OnDestroy()
     {
-        LightsByName.Remove( gameObject.name );
+        BFLight light;
+        if( LightsByName.TryGetValue( gameObject.name, out light ) && light == this )
+        {
+            LightsByName.Remove( gameObject.name );
+        }
     }
 }

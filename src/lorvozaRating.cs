@@ -21,14 +21,14 @@ public class lorvozaRating
 
     public static void mainMenuRateApp()
     {
-	    AndroidJavaObject jo = _jc.CallStatic<AndroidJavaObject>("sharedInstance");
-	    jo.Call("mainMenuRateApp");
+	    using (AndroidJavaObject jo = _jc.CallStatic<AndroidJavaObject>("sharedInstance"))
+	        jo.Call("mainMenuRateApp");
     }
 
     public static bool canShowMainMenuRateButton()
     {
-	    AndroidJavaObject jo = _jc.CallStatic<AndroidJavaObject>("sharedInstance");
-	    return jo.Call<bool>("canShowMainMenuRateButton");
+	    using (AndroidJavaObject jo = _jc.CallStatic<AndroidJavaObject>("sharedInstance"))
+	        return jo.Call<bool>("canShowMainMenuRateButton");
     }
 #endregion
 }

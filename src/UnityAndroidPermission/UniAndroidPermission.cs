@@ -39,9 +39,8 @@ namespace UnityAndroidPermission
 		/// </summary>
 		public static bool CanRequestPermissions()
 		{
-			var manager = new AndroidJavaClass(PackageClassName);
-
-			return manager.CallStatic<bool>("canRequestPermissions");
+			using (var manager = new AndroidJavaClass(PackageClassName))
+				return manager.CallStatic<bool>("canRequestPermissions");
 		}
 
 		/// <summary>
@@ -52,9 +51,8 @@ namespace UnityAndroidPermission
 		{
 			// A new Java class reference is made per call; the permission name is built by
 			// ConvertPermission.
-			var manager = new AndroidJavaClass(PackageClassName);
-
-			return manager.CallStatic<bool>("hasPermission", ConvertPermission(permission));
+			using (var manager = new AndroidJavaClass(PackageClassName))
+				return manager.CallStatic<bool>("hasPermission", ConvertPermission(permission));
 		}
 	
 		/// <summary>
@@ -108,10 +106,10 @@ namespace UnityAndroidPermission
 				}, true);
 			}
 
-			var manager = new AndroidJavaClass(PackageClassName);
 			// An omitted callback is passed as a null ID, so the Java side gets no callback for
 			// that outcome.
-			manager.CallStatic("requestPermissions", ConvertPermissions(permissions), _grantedCallbackID, _deniedCallbackID);
+			using (var manager = new AndroidJavaClass(PackageClassName))
+				manager.CallStatic("requestPermissions", ConvertPermissions(permissions), _grantedCallbackID, _deniedCallbackID);
 		}
 
 		private static string[] ConvertPermissions(AndroidPermission[] permissions)
