@@ -42,8 +42,8 @@ namespace EVVONEX.Unity
                     switch (_packageRequest.status)
                     {
                         case AssetRequestStatus.Succeeded:
-                            // The item is looked up by the package name, not by the asset name
-                            // passed to the base request.
+                            // The item is looked up by the asset's file name without extension,
+                            // which the caller passes as the package name.
                             asset = _packageRequest.asset.LoadAsset(_packageName, typeof(T)) as T;
                             assetLoaded = true;
                             break;
